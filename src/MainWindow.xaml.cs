@@ -22,6 +22,7 @@ namespace Application_Lock_With_CPU_DotNet
         private static extern bool SetPriorityClass(IntPtr hProcess, uint dwPriorityClass);
 
         private const uint REALTIME_PRIORITY_CLASS = 0x00000100;
+        private const uint NORMAL_PRIORITY_CLASS = 0x00000020;
 
         private CancellationTokenSource monitorCancellationTokenSource;
         private int logicalCoreCount; // 論理CPU数
@@ -138,12 +139,16 @@ namespace Application_Lock_With_CPU_DotNet
                 // ulong to 6 bits, so 1UL << 64 would yield 1 and the mask would become 0.
                 UIntPtr affinityMask = new UIntPtr(logicalCoreCount >= 64 ? ulong.MaxValue : (1UL << logicalCoreCount) - 1); // 全論理CPUを有効化
                 bool resetSuccess = SetProcessAffinityMask(aimpProcess.Handle, affinityMask) != UIntPtr.Zero;
+                bool priorityResetSuccess = SetPriorityClass(aimpProcess.Handle, NORMAL_PRIORITY_CLASS);
 
                 this.Dispatcher.Invoke(() =>
                 {
                     Console.WriteLine(resetSuccess
                         ? "Success Recovery CPU Affinity."
                         : "Failed to Recovery CPU Affinity.");
+                    Console.WriteLine(priorityResetSuccess
+                        ? "Success Recovery Normal Priority."
+                        : "Failed to Recovery Normal Priority.");
                 });
             }
             catch (Exception ex)
