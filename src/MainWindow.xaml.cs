@@ -49,8 +49,12 @@ namespace Application_Lock_With_CPU_DotNet
                 // returned is handled.
                 Process[] processes = Process.GetProcessesByName("AIMP");
 
+                for (int i = 1; i < processes.Length; i++)
+                    processes[i].Dispose();
+
                 if (processes.Length > 0)
                 {
+                    aimpProcess?.Dispose();
                     aimpProcess = processes[0];
 
                     if (CountAIMPSet != 1)
