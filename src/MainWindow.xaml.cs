@@ -163,6 +163,7 @@ namespace Application_Lock_With_CPU_DotNet
 
         private void Monitor_On(object sender, RoutedEventArgs e)
         {
+            monitorCancellationTokenSource?.Cancel();
             monitorCancellationTokenSource = new CancellationTokenSource();
             Task.Run(() => MonitorAIMP(monitorCancellationTokenSource.Token));
         }
